@@ -305,11 +305,18 @@ namespace TcAdsGitServer
             {
                 using (File.Create(gitMarksPath)) { }
                 var fileInfo = new FileInfo(gitMarksPath);
+                try
+                {
                 var fileSecurity = fileInfo.GetAccessControl();
                 fileSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System
                     .Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 
                 fileInfo.SetAccessControl(fileSecurity);
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // no ACLs on this platform
+                }
             }
         }
 

@@ -155,6 +155,8 @@ namespace TcAdsGitServer
 
                 // Change Permissions
                 var directoryInfo = new DirectoryInfo(_GitRepoRootDirectory);
+                try
+                {
                 var directorySecurity = directoryInfo.GetAccessControl();
 
                 var directoryAccessRule = new FileSystemAccessRule(
@@ -164,6 +166,11 @@ namespace TcAdsGitServer
 
                 directorySecurity.AddAccessRule(directoryAccessRule);
                 directoryInfo.SetAccessControl(directorySecurity);
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // no ACLs on this platform
+                }
             }
 
             // Read and check git path
