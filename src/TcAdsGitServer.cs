@@ -329,6 +329,7 @@ namespace TcAdsGitServer
 
                         AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, 0, null);
                         transportLogic = null;
+                        gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
                         return;
                     }
 
@@ -343,6 +344,7 @@ namespace TcAdsGitServer
                             AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.ClientError, (uint)invalidData.Length, invalidData);
                             transportLogic.Close();
                             transportLogic = null;
+                            gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
                             _currentSessionPortForLibgit2SharpTransport = 0;
                             return;
                         }
@@ -480,6 +482,7 @@ namespace TcAdsGitServer
                             AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.ClientError, (uint)invalidData.Length, invalidData);
                             transportLogic.Close();
                             transportLogic = null;
+                            gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
                             _currentSessionPortForLibgit2SharpTransport = 0;
                             return;
                         }
@@ -489,6 +492,7 @@ namespace TcAdsGitServer
                     {
                         transportLogic.Close();
                         transportLogic = null;
+                        gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
                         _currentSessionPortForLibgit2SharpTransport = 0;
                     }
 
@@ -547,6 +551,7 @@ namespace TcAdsGitServer
                     {
                         transportLogic.Close();
                         transportLogic = null;
+                        gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
                         _currentSessionPortForLibgit2SharpTransport = 0;
                     }
                     return;
@@ -609,6 +614,7 @@ namespace TcAdsGitServer
 
                         transportLogic.Close();
                         transportLogic = null;
+                        gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
 
                         System.Threading.Thread.Sleep(100);
                         if (transportLogic == null)
@@ -664,6 +670,11 @@ namespace TcAdsGitServer
                 {
                     string inputMessage = ENCODING_TO_USE.GetString(data, 0, (int)cbWriteLength);
                     string repoName = GetParameterRepoName(inputMessage);
+                    if (!DeleteGitMarkFiles(repoName, GetParameterGitMarksName(inputMessage)))
+                    {
+                        SendInvalidRepoNameRes(rAddr, invokeId);
+                        return;
+                    }
 
                     AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, 0, null);
 
@@ -769,8 +780,16 @@ namespace TcAdsGitServer
         {
         }
 
-        private void DeleteGitMarkFiles(string repoName, string gitMarksFilename)
+        private bool DeleteGitMarkFiles(string repoName, string gitMarksFilename)
         {
+            string repoPath = GetPathInside(_GitRepoRootDirectory, repoName);
+            string marksPath = (repoPath != null) ? GetPathInside(repoPath, gitMarksFilename + ".marks") : null;
+            if (marksPath == null)
+            {
+                return false;
+            }
+            File.Delete(marksPath);
+            return true;
         }
 
         private string GetParameterRepoName(string input)
