@@ -18,7 +18,6 @@ namespace TwinCAT.Ads
         public ushort SourcePort;
         public ushort CommandId;
         public ushort StateFlags;
-        public uint ErrorCode;
         public uint InvokeId;
         public byte[] Data;
 
@@ -41,7 +40,7 @@ namespace TwinCAT.Ads
             writer.Write(CommandId);
             writer.Write(StateFlags);
             writer.Write((uint)Data.Length);
-            writer.Write(ErrorCode);
+            writer.Write((uint)0);
             writer.Write(InvokeId);
             writer.Write(Data);
             stream.Write(frame.ToArray(), 0, (int)frame.Length);
@@ -70,7 +69,7 @@ namespace TwinCAT.Ads
             frame.CommandId = reader.ReadUInt16();
             frame.StateFlags = reader.ReadUInt16();
             int dataLength = (int)reader.ReadUInt32();
-            frame.ErrorCode = reader.ReadUInt32();
+            reader.ReadUInt32();
             frame.InvokeId = reader.ReadUInt32();
             frame.Data = reader.ReadBytes(dataLength);
             return frame;
