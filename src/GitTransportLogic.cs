@@ -309,7 +309,7 @@ namespace TcAdsGitServer
                 {
                 var fileSecurity = fileInfo.GetAccessControl();
                 fileSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System
-                    .Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    .Security.Principal.WellKnownSidType.LocalSystemSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 
                 fileInfo.SetAccessControl(fileSecurity);
                 }

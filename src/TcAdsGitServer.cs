@@ -160,7 +160,7 @@ namespace TcAdsGitServer
                 var directorySecurity = directoryInfo.GetAccessControl();
 
                 var directoryAccessRule = new FileSystemAccessRule(
-                        new SecurityIdentifier(WellKnownSidType.WorldSid, null /*Set machine as owner*/),
+                        new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null /*Set machine as owner*/),
                         FileSystemRights.FullControl,
                         AccessControlType.Allow);
 
@@ -528,7 +528,7 @@ namespace TcAdsGitServer
                             return;
                         }
                         GitTransportLogic.EnsureGitMarkFiles(marksPath);
-                        inputMessage = inputMessage + " --import-marks \"" + marksPath + "\" --export-marks \"" + marksPath + "\"";
+                        inputMessage = "--import-marks \"" + marksPath + "\" --export-marks \"" + marksPath + "\" --end-of-options " + inputMessage;
                         transportLogic = new GitTransportLogic(repoPath, GitTransportLogic.Git_GetFastExportCommandArgs(inputMessage), _gitExePath);
                         gitTransportLogicList.Add(new GitTransportLogicStruct(rAddr.Port, transportLogic, DateTime.UtcNow));
                         _currentSessionPortForLibgit2SharpTransport = rAddr.Port;
