@@ -206,12 +206,13 @@ namespace TcAdsGitServer
             proc.StartInfo.WorkingDirectory = workingDirectory;
             proc.StartInfo.Arguments = string.IsNullOrEmpty(gitExePath) ? EscapeCmdMetaCharacters(arguments) : arguments;
             proc.Start();
+            var errorTask = proc.StandardError.ReadToEndAsync();
             output = proc.StandardOutput.ReadToEnd();
             if (TcAdsGitServer._OUTPUT_DEBUGSTRING)
             {
                 Console.Error.WriteLine("## LOG:: " + arguments + " :: Output: " + output);
             }
-            error = proc.StandardError.ReadToEnd();
+            error = errorTask.Result;
             proc.WaitForExit();
             proc.Close();
         }

@@ -36,7 +36,7 @@ namespace TcAdsGitServer
         private string _gitReceivePackExePath = string.Empty;
         private string _gitUploadPackExePath = string.Empty;
 
-        private string _repoNameForLibgit2SharpTransport = string.Empty;
+        private Dictionary<int, string> _repoNameForLibgit2SharpTransport = new Dictionary<int, string>();
 
         public TcAdsGitServer(ushort port, string portName)
             : base(port, portName)
@@ -257,7 +257,7 @@ namespace TcAdsGitServer
                     // input:  repository name
                     // output: none
                     string repoName = new UTF8Encoding().GetString(data, 0, (int)cbWriteLength);
-                    _repoNameForLibgit2SharpTransport = repoName;
+                    _repoNameForLibgit2SharpTransport[rAddr.Port] = repoName;
                     AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, 0, null);
                     return;
                 }
@@ -283,7 +283,7 @@ namespace TcAdsGitServer
                         if (transportLogic == null)
                         {
                             // build full path
-                            string repoPath = GetPathInside(_GitRepoRootDirectory, _repoNameForLibgit2SharpTransport);
+                            string repoPath = GetPathInside(_GitRepoRootDirectory, _repoNameForLibgit2SharpTransport.TryGetValue(rAddr.Port, out string repoName) ? repoName : null);
 
                             if ((repoPath == null) || (!Directory.Exists(repoPath)))
                             {
@@ -373,7 +373,7 @@ namespace TcAdsGitServer
                         if (transportLogic == null)
                         {
                             // build full path
-                            string repoPath = GetPathInside(_GitRepoRootDirectory, _repoNameForLibgit2SharpTransport);
+                            string repoPath = GetPathInside(_GitRepoRootDirectory, _repoNameForLibgit2SharpTransport.TryGetValue(rAddr.Port, out string repoName) ? repoName : null);
                             if (repoPath == null)
                             {
                                 SendGitInvalidReadWriteRes(rAddr, invokeId, cbReadLength);
@@ -610,7 +610,6 @@ namespace TcAdsGitServer
                         char[] outputChars_arg = new char[Math.Min((uint)cbReadLength, 65536)];
                         int readChars = transportLogic.GetOutput(ref outputChars_arg, outputChars_arg.Length);
                         var outputChars_bytes_arg = ENCODING_TO_USE.GetBytes(outputChars_arg, 0, readChars);
-                        AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)outputChars_bytes_arg.Length, outputChars_bytes_arg);
 
                         transportLogic.Close();
                         transportLogic = null;
@@ -635,9 +634,9 @@ namespace TcAdsGitServer
                         var outputChars_bytes_con = ENCODING_TO_USE.GetBytes(outputChars_con, 0, readChars);
 
                         // Concatenation, first send all the data
-                        byte[] outputChars_bytes = new byte[outputChars_arg.Length + outputChars_con.Length];
-                        Buffer.BlockCopy(outputChars_arg, 0, outputChars_bytes, 0, outputChars_arg.Length);
-                        Buffer.BlockCopy(outputChars_con, 0, outputChars_bytes, outputChars_arg.Length, outputChars_con.Length);
+                        byte[] outputChars_bytes = new byte[outputChars_bytes_arg.Length + outputChars_bytes_con.Length];
+                        Buffer.BlockCopy(outputChars_bytes_arg, 0, outputChars_bytes, 0, outputChars_bytes_arg.Length);
+                        Buffer.BlockCopy(outputChars_bytes_con, 0, outputChars_bytes, outputChars_bytes_arg.Length, outputChars_bytes_con.Length);
 
                         AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)outputChars_bytes.Length, outputChars_bytes);
                         transportLogic.Close();
@@ -747,7 +746,6 @@ namespace TcAdsGitServer
                 string out_fatal = null;
 
                 // Handle Response from reading by ADSClient --> we send it to the went application
-                byte[] outputChars_arg = new byte[Math.Min((uint)cbReadLength, 8192)];
                 if (indexOffset == 0x00000002)
                 {
                     GitTransportLogic.Git_RunListRefs(out outs, out out_fatal, repoPath, _gitExePath);
@@ -758,8 +756,7 @@ namespace TcAdsGitServer
                 }
 
                 byte[] outputChars_temp = ENCODING_TO_USE.GetBytes(outs);
-                outputChars_temp.CopyTo(outputChars_arg, 0);
-                AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)outputChars_temp.Length, outputChars_arg);
+                AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)outputChars_temp.Length, outputChars_temp);
 
             }
             else

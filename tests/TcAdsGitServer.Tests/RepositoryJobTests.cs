@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text;
 using TwinCAT.Ads;
 using Xunit;
@@ -60,14 +61,13 @@ namespace TcAdsGitServer.Tests
                 TcAdsClient client = RunningServer.NewClient();
                 Assert.Equal(AdsErrorCode.NoError, Request(client, 0x0A, "--multiuser-repo-name=\"P\"", out string answer));
                 Assert.Contains("Initialized empty Git repository", answer);
-                // the server answers before it sets the user: the next request waits for that
-                Assert.Equal(AdsErrorCode.NoError, Request(client, 0x0B, "", out string list));
-                Assert.Equal("P;", list);
-
                 string repo = Path.Combine(server.Root, "P");
-                Assert.Equal("true", Git.Run(repo, "rev-parse --is-bare-repository").Trim());
                 Assert.Equal("Privalix", Git.Run(repo, "config --local user.name").Trim());
                 Assert.Equal("Privalix@local.example", Git.Run(repo, "config --local user.email").Trim());
+                Assert.Equal("true", Git.Run(repo, "rev-parse --is-bare-repository").Trim());
+
+                Assert.Equal(AdsErrorCode.NoError, Request(client, 0x0B, "", out string list));
+                Assert.Equal("P;", list);
             }
         }
 
@@ -75,7 +75,7 @@ namespace TcAdsGitServer.Tests
         public void PushFromTheCreatingClientSetsMasterAndHead()
         {
             string history = Git.NewHistory("Grüße");
-            using (new RunningServer())
+            using (var server = new RunningServer())
             {
                 TcAdsClient client = RunningServer.NewClient();
                 CreateAndPush(client, history);
@@ -84,6 +84,12 @@ namespace TcAdsGitServer.Tests
                 Assert.Equal(Git.Head(history) + " refs/heads/master", branches.Trim());
                 Assert.Equal(AdsErrorCode.NoError, Request(client, 3, "--multiuser-repo-name=\"P\"", out string head));
                 Assert.Equal("refs/heads/master", head.Trim());
+
+                // more branches than fit in 8 KiB
+                string master = Git.Head(history);
+                Git.Run(Path.Combine(server.Root, "P"), "update-ref --stdin", string.Concat(Enumerable.Range(0, 200).Select(i => "create refs/heads/b" + i + " " + master + "\n")));
+                Assert.Equal(AdsErrorCode.NoError, Request(client, 2, "--multiuser-repo-name=\"P\"", out branches));
+                Assert.Equal(201, branches.Trim().Split('\n').Length);
             }
         }
 

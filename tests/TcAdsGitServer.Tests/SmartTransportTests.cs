@@ -87,6 +87,7 @@ namespace TcAdsGitServer.Tests
                 CreateRepository("P");
                 Git.Run(history, "push -q \"" + Path.Combine(server.Root, "P") + "\" master");
                 TcAdsClient client = NewClientFor("P");
+                NewClientFor("missing");
                 Assert.Contains(head + " refs/heads/master", ReadToFlush(client, 1));
 
                 Write(client, 1, PktLine("want " + head + "\n") + Flush + PktLine("done\n"));
