@@ -70,13 +70,12 @@ namespace TcAdsGitServer
 
         private void SendGitInvalidReadWriteRes(AmsAddress rAddr, uint invokeId, uint cbReadLength)
         {
-            var rawData = new byte[Math.Min((uint)cbReadLength, 8192)];
-
             string invalidData = "Git configuration not valid. FileNotFound";
             var invalidData_bytes = ENCODING_TO_USE.GetBytes(invalidData);
+            var rawData = new byte[invalidData_bytes.Length + 1];
             rawData[0] = 1;
             invalidData_bytes.CopyTo(rawData, 1);
-            AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.InternalError, (uint)invalidData_bytes.Length, rawData);
+            AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.InternalError, (uint)rawData.Length, rawData);
         }
 
         private void SendInvalidRepoNameRes(AmsAddress rAddr, uint invokeId)
@@ -235,6 +234,11 @@ namespace TcAdsGitServer
                 if ((e.TransportLogic == null) || ((e.Time + TimeSpan.FromMinutes(2.0)) < DateTime.UtcNow))
                 {
                     // Free element
+                    if ((e.TransportLogic != null) && (!e.TransportLogic.Process.HasExited))
+                    {
+                        e.TransportLogic.Process.Kill();
+                    }
+                    e.TransportLogic?.Close();
                     gitTransportLogicList.RemoveAt(i);
                     i--;
                 }
@@ -328,6 +332,7 @@ namespace TcAdsGitServer
                         }
 
                         AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, 0, null);
+                        transportLogic.Close();
                         transportLogic = null;
                         gitTransportLogicList.RemoveAll(e => e.Address == rAddr.Port);
                         return;
@@ -707,11 +712,9 @@ namespace TcAdsGitServer
                 }
                 else
                 {
-                    var rawData = new byte[Math.Min((uint)cbReadLength, 8192)];
                     string invalidData = "parameter: --multiuser-repo-name missing.";
                     var invalidData_bytes = ENCODING_TO_USE.GetBytes(invalidData);
-                    invalidData_bytes.CopyTo(rawData, 0);
-                    AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.ClientInvalidParameter, (uint)invalidData_bytes.Length, rawData);
+                    AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.ClientInvalidParameter, (uint)invalidData_bytes.Length, invalidData_bytes);
                     return;
                 }
 
@@ -761,11 +764,9 @@ namespace TcAdsGitServer
             }
             else
             {
-                var rawData = new byte[Math.Min((uint)cbReadLength, 8192)];
                 string invalidData = "parameter: --multiuser-repo-name missing.";
                 var invalidData_bytes = ENCODING_TO_USE.GetBytes(invalidData);
-                invalidData_bytes.CopyTo(rawData, 0);
-                AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.ClientInvalidParameter, (uint)invalidData_bytes.Length, rawData);
+                AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.ClientInvalidParameter, (uint)invalidData_bytes.Length, invalidData_bytes);
             }
         }
 
