@@ -122,9 +122,7 @@ namespace TcAdsGitServer
                 {
                     if ((strLines.Length > 0) && (strLines[0] != null))
                     {
-                        string dirPath = strLines[0];
-
-                        _GitRepoRootDirectory = Environment.ExpandEnvironmentVariables(dirPath);
+                        _GitRepoRootDirectory = Environment.ExpandEnvironmentVariables(strLines[0]);
                     }
                 }
 
@@ -269,9 +267,6 @@ namespace TcAdsGitServer
                 // Handle upload-pack multi-user
                 if (indexOffset == 0x00000001)
                 {
-                    Encoding originalInEncoding   = Console.InputEncoding;
-                    Encoding originalInEncoding2  = Console.OutputEncoding;
-
                     if (cbWriteLength == 0x0)
                     {
                         // >> Check on data to read to return
@@ -283,7 +278,7 @@ namespace TcAdsGitServer
                         }
                         
                         // Handle Response from reading by ADSClient --> we send it to the went application
-                        char[] debugText = new char[Math.Min((uint)cbReadLength, 65536)];
+                        char[] debugText = new char[Math.Min(cbReadLength, 65536)];
                         if (transportLogic == null)
                         {
                             // build full path
@@ -374,7 +369,7 @@ namespace TcAdsGitServer
                         }
 
                         // Handle Response from reading by ADSClient --> we send it to the client application
-                        char[] debugText = new char[Math.Min((uint)cbReadLength, 65536)];
+                        char[] debugText = new char[Math.Min(cbReadLength, 65536)];
                         if (transportLogic == null)
                         {
                             // build full path
@@ -398,8 +393,6 @@ namespace TcAdsGitServer
                         {
                             Console.Error.WriteLine(debugstring_utf);
                         }
-
-                        bool out_fatal = debugstring_utf.Contains("error");
 
                         AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)debugtext_bytes.Length, debugtext_bytes);
                         return;
@@ -521,7 +514,7 @@ namespace TcAdsGitServer
                     inputMessage = RemoveMultiuserParameter(inputMessage);
 
                     // Handle Response from reading by ADSClient --> we send it to the went application
-                    char[] outputChars = new char[Math.Min((uint)cbReadLength, 65536)];
+                    char[] outputChars = new char[Math.Min(cbReadLength, 65536)];
                     if (transportLogic == null)
                     {
                         // build full path
@@ -612,7 +605,7 @@ namespace TcAdsGitServer
                         }
 
                         // Handle Response from reading by ADSClient --> we send it to the went application
-                        char[] outputChars_arg = new char[Math.Min((uint)cbReadLength, 65536)];
+                        char[] outputChars_arg = new char[Math.Min(cbReadLength, 65536)];
                         int readChars = transportLogic.GetOutput(ref outputChars_arg, outputChars_arg.Length);
                         var outputChars_bytes_arg = ENCODING_TO_USE.GetBytes(outputChars_arg, 0, readChars);
 
@@ -634,7 +627,7 @@ namespace TcAdsGitServer
                             transportLogic.ReadError(ref outputMsg);
                         }
 
-                        char[] outputChars_con = new char[Math.Min((uint)cbReadLength, 65536)];
+                        char[] outputChars_con = new char[Math.Min(cbReadLength, 65536)];
                         readChars = transportLogic.GetOutput(ref outputChars_con, outputChars_con.Length);
                         var outputChars_bytes_con = ENCODING_TO_USE.GetBytes(outputChars_con, 0, readChars);
 
@@ -656,8 +649,7 @@ namespace TcAdsGitServer
                 {
                     string outputString = string.Empty;
 
-                    string parentPath = _GitRepoRootDirectory;
-                    DirectoryInfo parentDirInfo = new DirectoryInfo(parentPath);
+                    DirectoryInfo parentDirInfo = new DirectoryInfo(_GitRepoRootDirectory);
                     foreach (DirectoryInfo directory in parentDirInfo.EnumerateDirectories())
                     {
                         if (Directory.Exists(directory.FullName))
@@ -794,24 +786,21 @@ namespace TcAdsGitServer
         {
             int startPos = 0;
             int endPos = 0;
-            string paramValue = GetMultiuserParameter(input, MULTIUSER_PARAMETER_REPO_NAME, ref startPos, ref endPos);
-            return paramValue;
+            return GetMultiuserParameter(input, MULTIUSER_PARAMETER_REPO_NAME, ref startPos, ref endPos);
         }
 
         private string GetParameterGitMarksName(string input)
         {
             int startPos = 0;
             int endPos = 0;
-            string paramNameValue = GetMultiuserParameter(input, MULTIUSER_PARAMETER_GITMARKS_NAME, ref startPos, ref endPos);
-            return paramNameValue;
+            return GetMultiuserParameter(input, MULTIUSER_PARAMETER_GITMARKS_NAME, ref startPos, ref endPos);
         }
 
         private string GetParameterForce(string input)
         {
             int startPos = 0;
             int endPos = 0;
-            string paramValue = GetMultiuserParameter(input, MULTIUSER_PARAMETER_FORCE, ref startPos, ref endPos);
-            return paramValue;
+            return GetMultiuserParameter(input, MULTIUSER_PARAMETER_FORCE, ref startPos, ref endPos);
         }
 
         private string GetMultiuserParameter(string input, string parameter, ref int firstIndex, ref int lastIndex)
