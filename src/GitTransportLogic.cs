@@ -182,10 +182,10 @@ namespace TcAdsGitServer
         {
             if (!Directory.Exists(workingDirectory))
             {
-                string stub = @"## Warning:: Directory '" + workingDirectory + "' not foundcall arguments: " + arguments;
-                Console.Error.WriteLine(stub);
+                string warning = @"## Warning:: Directory '" + workingDirectory + "' not foundcall arguments: " + arguments;
+                Console.Error.WriteLine(warning);
                 output = String.Empty;
-                error = stub;
+                error = warning;
                 return;
             }
             var proc = new Process();

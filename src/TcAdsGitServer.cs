@@ -278,7 +278,7 @@ namespace TcAdsGitServer
                         }
                         
                         // Handle Response from reading by ADSClient --> we send it to the went application
-                        char[] debugText = new char[Math.Min(cbReadLength, 65536)];
+                        char[] outputChars = new char[Math.Min(cbReadLength, 65536)];
                         if (transportLogic == null)
                         {
                             // build full path
@@ -297,15 +297,15 @@ namespace TcAdsGitServer
                         }
                         
                         System.Threading.Thread.Sleep(100);
-                        int readChars = transportLogic.GetOutput(ref debugText, debugText.Length);
-                        var debugtext_bytes = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetBytes(debugText, 0, readChars);
-                        string debugstring_utf = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetString(debugtext_bytes, 0, debugtext_bytes.Length);
+                        int readChars = transportLogic.GetOutput(ref outputChars, outputChars.Length);
+                        var outputChars_bytes = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetBytes(outputChars, 0, readChars);
+                        string outputString = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetString(outputChars_bytes, 0, outputChars_bytes.Length);
                         if (_OUTPUT_DEBUGSTRING)
                         {
-                            Console.Error.WriteLine("## GetOutput::  \n" + debugstring_utf);
+                            Console.Error.WriteLine("## GetOutput::  \n" + outputString);
                         }
 
-                        AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)debugtext_bytes.Length, debugtext_bytes);
+                        AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)outputChars_bytes.Length, outputChars_bytes);
                         return;
                     }
 
@@ -369,7 +369,7 @@ namespace TcAdsGitServer
                         }
 
                         // Handle Response from reading by ADSClient --> we send it to the client application
-                        char[] debugText = new char[Math.Min(cbReadLength, 65536)];
+                        char[] outputChars = new char[Math.Min(cbReadLength, 65536)];
                         if (transportLogic == null)
                         {
                             // build full path
@@ -386,15 +386,15 @@ namespace TcAdsGitServer
                             _currentSessionPortForLibgit2SharpTransport = rAddr.Port;
                         }
 
-                        int readChars = transportLogic.GetOutput(ref debugText, debugText.Length);
-                        var debugtext_bytes = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetBytes(debugText, 0, readChars);
-                        string debugstring_utf = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetString(debugtext_bytes, 0, readChars);
+                        int readChars = transportLogic.GetOutput(ref outputChars, outputChars.Length);
+                        var outputChars_bytes = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetBytes(outputChars, 0, readChars);
+                        string outputString = GitTransportLogic.ENCODING_TO_USE_OUTPUT.GetString(outputChars_bytes, 0, readChars);
                         if (_OUTPUT_DEBUGSTRING)
                         {
-                            Console.Error.WriteLine(debugstring_utf);
+                            Console.Error.WriteLine(outputString);
                         }
 
-                        AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)debugtext_bytes.Length, debugtext_bytes);
+                        AdsReadWriteRes(rAddr, invokeId, AdsErrorCode.NoError, (uint)outputChars_bytes.Length, outputChars_bytes);
                         return;
                     }
 
