@@ -48,15 +48,15 @@ namespace TcAdsGitServer
             Console.Error.WriteLine("process created with:: " + arguments + " \n");
         }
 
-            public void Start()
+        public void Start()
+        {
+            if (!_started)
             {
-                if (!_started)
-                {
-                    _started = true;
-                    _process.Start();
-                    Console.Error.WriteLine("process started:: \n");
-                }
+                _started = true;
+                _process.Start();
+                Console.Error.WriteLine("process started:: \n");
             }
+        }
 
         public void SetInput(String inputString)
         {
@@ -197,7 +197,7 @@ namespace TcAdsGitServer
             proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             if (string.IsNullOrEmpty(gitExePath))
             {
-            proc.StartInfo.FileName = "cmd.exe";
+                proc.StartInfo.FileName = "cmd.exe";
             }
             else
             {
@@ -308,11 +308,11 @@ namespace TcAdsGitServer
                 var fileInfo = new FileInfo(gitMarksPath);
                 try
                 {
-                var fileSecurity = fileInfo.GetAccessControl();
-                fileSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System
-                    .Security.Principal.WellKnownSidType.LocalSystemSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    var fileSecurity = fileInfo.GetAccessControl();
+                    fileSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System
+                        .Security.Principal.WellKnownSidType.LocalSystemSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 
-                fileInfo.SetAccessControl(fileSecurity);
+                    fileInfo.SetAccessControl(fileSecurity);
                 }
                 catch (PlatformNotSupportedException)
                 {

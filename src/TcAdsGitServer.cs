@@ -137,7 +137,7 @@ namespace TcAdsGitServer
             {
                 try
                 {
-                Directory.CreateDirectory(_GitRepoRootDirectory);
+                    Directory.CreateDirectory(_GitRepoRootDirectory);
                 }
                 catch (Exception ex)
                 {
@@ -154,15 +154,15 @@ namespace TcAdsGitServer
                 var directoryInfo = new DirectoryInfo(_GitRepoRootDirectory);
                 try
                 {
-                var directorySecurity = directoryInfo.GetAccessControl();
+                    var directorySecurity = directoryInfo.GetAccessControl();
 
-                var directoryAccessRule = new FileSystemAccessRule(
-                        new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null /*Set machine as owner*/),
-                        FileSystemRights.FullControl,
-                        AccessControlType.Allow);
+                    var directoryAccessRule = new FileSystemAccessRule(
+                            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null /*Set machine as owner*/),
+                            FileSystemRights.FullControl,
+                            AccessControlType.Allow);
 
-                directorySecurity.AddAccessRule(directoryAccessRule);
-                directoryInfo.SetAccessControl(directorySecurity);
+                    directorySecurity.AddAccessRule(directoryAccessRule);
+                    directoryInfo.SetAccessControl(directorySecurity);
                 }
                 catch (PlatformNotSupportedException)
                 {
